@@ -169,6 +169,11 @@ namespace Proxy.Tests
             Assert.NotNull(viewer.DataObject);
             Assert.NotSame(copied, Services.Clipboard);
             Assert.Equal(Describe(Sample()), Describe(Services.Clipboard));
+
+            // Two pushes in flight on one connection each get their own reply.
+            var both = Task.WhenAll(viewer.PutClipboard(), viewer.PutClipboard());
+            Assert.Same(both, await Task.WhenAny(both, Task.Delay(5000)));
+            Assert.Equal(new[] { HRESULT.S_OK, HRESULT.S_OK }, await both);
         }
 
         [Fact]
@@ -225,6 +230,8 @@ namespace Proxy.Tests
         {
             Services.Copy(Sample());
             var (host, viewer) = await Connect();
+            // Before a capture a registered name finds no data object: the dataset is made and fails.
+            Assert.Equal(HRESULT.E_FAIL, new ClipboardDataDataset("49999\\FileContents\\1", host).EnumStart(null));
             Assert.Equal(HRESULT.S_OK, await Call(viewer, ClipboardCommand.clsFnCaptureLocalClipboard));
             var dataKey = ClipboardDataDataset.GetFieldIndex("data");
 

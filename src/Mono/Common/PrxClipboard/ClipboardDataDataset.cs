@@ -45,7 +45,7 @@ namespace Proxy.Mono.Common.PrxClipboard
             if (cf_ > 0xC000u && parts.Count() > 1 && parts[1].Length > 0)
             {
                 formatname_ = parts[1];
-                cf_ = this.GetDataObject().RegisterFormat(formatname_);
+                cf_ = this.GetDataObject()?.RegisterFormat(formatname_) ?? cf_;
             }
             // Without a third part, index_ stays -1. A third part that does not parse sets it to
             // 0.
@@ -81,7 +81,8 @@ namespace Proxy.Mono.Common.PrxClipboard
 
         /// <summary>
         /// ReplyTarget must be a ClipboardMessageServer. Returns null when there is none or when
-        /// DataObjectUsesMessageServer is set, and the enumeration then fails.
+        /// DataObjectUsesMessageServer is set: the constructor then keeps the parsed format, and
+        /// the enumeration fails.
         /// </summary>
         protected ProxyDataObject GetDataObject()
         {

@@ -160,7 +160,8 @@ namespace Proxy.Mono.Common.PrxClipboard
         public bool DataObjectUsesMessageServer { get; set; }
 
         /// <summary>
-        /// Holds the request ID of an RPC whose reply is deferred. 0 means no reply is pending.
+        /// Holds the request ID of the last RPC whose reply was deferred. The task that sends that
+        /// reply has its own copy.
         /// </summary>
         public uint CurrentMessageID { get; set; }
 

@@ -46,12 +46,12 @@ namespace Proxy.Mono.Common.PrxClipboard
                     return HRESULT.S_OK;
                 }
 
-                // The ID is stored so that CaptureLocalClipboard can send the reply once
-                // DataObject is ready.
+                // The ID is stored, and handed to CaptureLocalClipboard so that it can send this
+                // request's reply once DataObject is ready.
                 clsmsgserver.CurrentMessageID = request.ID;
 
                 // Hold off the reply unitl DataObject is available.
-                Task.Run(() => { return CaptureLocalClipboard(clsmsgserver); });
+                Task.Run(() => { return CaptureLocalClipboard(clsmsgserver, request.ID); });
             }
             else if (!rt.IsServer && rpcCommand.Function == ClipboardCommand.ctlFnOnDrawHostClipboard)
             {
@@ -91,7 +91,7 @@ namespace Proxy.Mono.Common.PrxClipboard
                 }
 
                 clsmsgserver.CurrentMessageID = request.ID;
-                Task.Run( () => { return GetClientClipboard(clsmsgserver); });
+                Task.Run( () => { return GetClientClipboard(clsmsgserver, request.ID); });
             }
             else if (rpcCommand.Function == ClipboardCommand.clsFnCanAutoShareClipboard)
             {
@@ -116,21 +116,20 @@ namespace Proxy.Mono.Common.PrxClipboard
         /// DataObject is set, and the flag cleared, before the reply goes out, so the remote side's
         /// follow-up queries on the format and data tables can read it.
         /// </summary>
-        async Task<int> CaptureLocalClipboard(ClipboardMessageServer clsmsgserver)
+        async Task<int> CaptureLocalClipboard(ClipboardMessageServer clsmsgserver, uint messageID)
         {
             clsmsgserver.DataObject = await ClipboardServer.Instance.ClipboardServices.CaptureLocalClipboard().ConfigureAwait(false);
 
             clsmsgserver.DataObjectUsesMessageServer = false; // Do not re-enter message server with returning ProxyDataObject. Bad for Delphi.
 
-            // The reply goes out only if a request is still pending. Zeroing the ID afterwards
-            // keeps it from being sent twice.
-            if (clsmsgserver.CurrentMessageID != 0)
+            // The reply goes out only if the request has an ID. Each task replies to its own
+            // request, so one that arrives meanwhile keeps its reply.
+            if (messageID != 0)
             {
                 RpcServer.Reply(
                     HRESULT.S_OK,
-                    clsmsgserver.CurrentMessageID,
+                    messageID,
                     clsmsgserver);
-                clsmsgserver.CurrentMessageID = 0;
             }
             return HRESULT.S_OK;
         }
@@ -138,17 +137,16 @@ namespace Proxy.Mono.Common.PrxClipboard
         /// <summary>
         /// Replies S_OK whatever GetClientClipboard returned.
         /// </summary>
-        async Task<int> GetClientClipboard(ClipboardMessageServer clsmsgserver)
+        async Task<int> GetClientClipboard(ClipboardMessageServer clsmsgserver, uint messageID)
         {
             await ClipboardServer.Instance.ClipboardServices.GetClientClipboard(clsmsgserver).ConfigureAwait(false);
 
-            if (clsmsgserver.CurrentMessageID !=  0)
+            if (messageID !=  0)
             {
                 RpcServer.Reply(
                     HRESULT.S_OK,
-                    clsmsgserver.CurrentMessageID,
+                    messageID,
                     clsmsgserver);
-                clsmsgserver.CurrentMessageID = 0;
             }
             return HRESULT.S_OK;
         }
