@@ -229,7 +229,7 @@ namespace Proxy.Mono.Common.PrxClipboard
         int GetData(Byte[] bytes, int offset, int size, out Record record)
         {
             record = new Record();
-            record.AddField(GetFieldIndex("data"), new ArraySegment<Byte>(this.data_, this.current_, this.chunk_).ToArray());
+            record.AddField(GetFieldIndex("data"), new ArraySegment<Byte>(bytes, offset, size).ToArray());
             return HRESULT.S_OK;
         }
 

@@ -101,7 +101,7 @@ namespace Proxy.Mono.Common.PrxClipboard
             }
 
             // Only the accepting side restarts incoming data and clears m_Stopped here.
-            if (this.IsServer == true)  // Already Accepted OnRequestStart
+            if (this.IsServer)  // Already Accepted OnRequestStart
             {
                 this.application.RequestStartIncoming();
                 this.m_Stopped = false;
@@ -148,12 +148,12 @@ namespace Proxy.Mono.Common.PrxClipboard
         }
 
         /// <summary>
-        /// Always returns 0, whatever the clipboard service did.
+        /// Always returns S_OK, whatever the clipboard service did.
         /// </summary>
         Int32 StopClipboard()
         {
             ClipboardServer.Instance.ClipboardServices.StopClipboard();
-            return 0;
+            return HRESULT.S_OK;
         }
 
         public ProxyDataObject DataObject { get; set; }

@@ -40,10 +40,10 @@ namespace Proxy.Mono.Common.PrxClipboard
         /// Each call subscribes another ContentsChanged handler and registers the tables again, so
         /// call it once. ClipboardServices returns null until then.
         /// </summary>
-        public void Init(ClipboardServices f)
+        public void Init(ClipboardServices services)
         {
-            clipboardservices_ = f;
-            clipboardservices_.ContentsChanged += new OnContentsChanged(OnClipboardContentsChanged);
+            clipboardservices_ = services;
+            clipboardservices_.ContentsChanged += OnClipboardContentsChanged;
 
             ClipboardFormatDataset.Init(dbdirectory);
             ClipboardDataDataset.Init(dbdirectory);
